@@ -75,13 +75,13 @@ namespace EARfit5.ImportManager
 
         public EF5DataTable ApplyMappingData()
         {
-            EF5DataTable results = new EF5DataTable(_workingTable.TableName);
+            EF5DataTable results = new EF5DataTable(_workingTable?.TableName);
             HashSet<string> tableNamesCheck = new HashSet<string>();
 
             int count = _ef5FieldNames.Length;
             for(int i = 0; i < count; i++)
             {
-                EF5DataColumn col = new EF5DataColumn(_workingTable.Columns.Count > i ? _workingTable.Columns[i] : new EF5DataColumn());
+                EF5DataColumn col = new EF5DataColumn(_workingTable != null && _workingTable.Columns.Count > i ? _workingTable.Columns[i] : new EF5DataColumn());
                 col.ColumnName = i < count && tableNamesCheck.Add(_ef5FieldNames[i]) ? _ef5FieldNames[i] : "InvalidCol" + i;
                 results.Columns.Add(col);
             }
@@ -96,9 +96,9 @@ namespace EARfit5.ImportManager
 
                     for(int m = 0; m < count; m++)
                     {
-                        string fileData = _mapping[m].SelectedFileData;
+                        string fileData = m < _mapping.Count ? _mapping[m].SelectedFileData : NoneSelected;
                         object val = null;
-                        if(fileData != NoneSelected )
+                        if(fileData != NoneSelected && _workingTable.Columns.Exists(c => c.ColumnName == fileData))
                         {
                             val = row[fileData];
                         }
@@ -146,7 +146,7 @@ namespace EARfit5.ImportManager
             }
 
             // this checks ensures that even if the object is made, if the map is empty it doesn't actually create the template
-            return !_mapping.Any(m => m.FileData == null || m.FileData.Count == 0);
+            return _mapping.Count > 0 && !_mapping.Any(m => m.FileData == null || m.FileData.Count == 0);
         }
 
 

@@ -71,6 +71,11 @@ namespace EARfit5.ImportManager.Tests
             EF5DataTable table = manager.ApplyMappingData();
             Assert.Equal(new[] { "Name", "Age", "InvalidCol2", "Extra" }, table.Columns.ConvertAll(c => c.ColumnName));
             Assert.Equal(new object[] { "Smith; John", "42", "42", null }, table.Rows[0].ItemArray);
+
+            // no file loaded: the fields' columns and no rows
+            table = new FileImportManager { Ef5FieldNames = new[] { "Name" } }.ApplyMappingData();
+            Assert.Equal(new[] { "Name" }, table.Columns.ConvertAll(c => c.ColumnName));
+            Assert.Empty(table.Rows);
         }
 
         [Fact]
@@ -92,8 +97,16 @@ namespace EARfit5.ImportManager.Tests
             }
             Assert.Equal(new object[] { "said \"hi\"", null }, loaded.ApplyMappingData().Rows[0].ItemArray);
 
+            // a line short, and a column the file lacks: no values for them
+            File.WriteAllText(template, "1\t1\tName\t1\tNone\tGone");
+            Assert.True(loaded.LoadTemplate(template));
+            Assert.Equal(new object[] { null, null }, loaded.ApplyMappingData().Rows[0].ItemArray);
+
             File.WriteAllText(template, "1\t1\tName\t0\tName");
             Assert.False(loaded.LoadTemplate(template));
+            File.WriteAllText(template, "");
+            Assert.False(loaded.LoadTemplate(template));
+            Assert.False(loaded.LoadTemplate(template + ".missing"));
         }
     }
 }
