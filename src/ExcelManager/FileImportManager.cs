@@ -76,13 +76,13 @@ namespace EARfit5.ImportManager
         public EF5DataTable ApplyMappingData()
         {
             EF5DataTable results = new EF5DataTable(_workingTable?.TableName);
-            HashSet<string> tableNamesCheck = new HashSet<string>();
+            HashSet<string> columnNamesCheck = new HashSet<string>();
 
             int count = _ef5FieldNames.Length;
             for(int i = 0; i < count; i++)
             {
                 EF5DataColumn col = new EF5DataColumn(_workingTable != null && _workingTable.Columns.Count > i ? _workingTable.Columns[i] : new EF5DataColumn());
-                col.ColumnName = i < count && tableNamesCheck.Add(_ef5FieldNames[i]) ? _ef5FieldNames[i] : "InvalidCol" + i;
+                col.ColumnName = i < count && columnNamesCheck.Add(_ef5FieldNames[i]) ? _ef5FieldNames[i] : "InvalidCol" + i;
                 results.Columns.Add(col);
             }
 
