@@ -31,16 +31,16 @@ namespace EARfit5.ExcelManager
             using(FileStream stream = File.OpenRead(fileName))
             using(IExcelDataReader reader = ExcelReaderFactory.CreateReader(stream))
             {
-                bool isFirst = false;
+                bool isHeaderRead = false;
                 while(reader.Read())
                 {
-                    if(!isFirst)
+                    if(!isHeaderRead)
                     {
                         for(int i = 0; i < reader.FieldCount; i++)
                         {
                             results.Columns.Add(new EF5DataColumn(Convert.ToString(reader.GetValue(i))));
                         }
-                        isFirst = true;
+                        isHeaderRead = true;
                     }
                     else
                     {

@@ -192,19 +192,19 @@ namespace EARfit5.ImportManager
             {
                 using(StreamReader sr = new StreamReader(fileName))
                 {
-                    bool isFirst = false;
+                    bool isHeaderRead = false;
                     string line;
                     while((line = sr.ReadLine()) != null)
                     {
                         List<string> list = SplitSeeingQuotes(line, csvSplittingChar);
-                        if(!isFirst)
+                        if(!isHeaderRead)
                         {
                             foreach(string val in list)
                             {
                                 EF5DataColumn col = new EF5DataColumn(val) { DataType = typeof(string) };
                                 results.Columns.Add(col);
                             }
-                            isFirst = true;
+                            isHeaderRead = true;
                         }
                         else
                         {
